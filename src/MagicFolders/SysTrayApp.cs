@@ -101,6 +101,8 @@ namespace MagicFolders
 		private void OnStartStop(object sender, EventArgs e)
 		{
 			this.IsRunning = !this.IsRunning;
+			// The timer does not tick while stopped, so the status is refreshed here once.
+			this.MyTimerTick(this, EventArgs.Empty);
 		}
 
 		private void OnAbout(object sender, EventArgs e)
