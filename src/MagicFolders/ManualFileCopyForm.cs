@@ -13,13 +13,15 @@ namespace MagicFolders
 		}
 
 		/// <summary>
-		/// Prepares the dialog for one file. The path and file boxes are filled only when empty, so
-		/// values typed in an earlier showing carry over to the next file.
+		/// Prepares the dialog for one file. The path box is filled only when empty, so a folder
+		/// typed in an earlier showing carries over to the next file. The file box gets the file's
+		/// own name, unless the dialog is configured again for the same file.
 		/// </summary>
 		public void Configure(string sourcePath, string suggestedOutputPath, bool isMove)
 		{
 			// Clears any result left from the previous showing.
 			this.DialogResult = DialogResult.None;
+			bool isOtherFile = this.labelSourceFile.Text != sourcePath;
 			this.labelSourceFile.Text = sourcePath;
 			this.buttonCopy.Text = (isMove ? "Move" : "Copy");
 			if (string.IsNullOrEmpty(this.folderBrowserDialog.SelectedPath))
@@ -32,7 +34,7 @@ namespace MagicFolders
 			{
 				this.textBoxPath.Text = this.folderBrowserDialog.SelectedPath;
 			}
-			if (string.IsNullOrEmpty(this.textBoxFile.Text))
+			if (string.IsNullOrEmpty(this.textBoxFile.Text) || isOtherFile)
 			{
 				this.textBoxFile.Text = Path.GetFileName(sourcePath);
 			}

@@ -15,7 +15,7 @@ namespace MagicFolders
 			DialogResult dialogResult = DialogResult.None;
 			// The dialog is skipped only when both boxes are filled and it closed less than 2
 			// seconds ago. For example, if it closed at 10:00:00, a call at 10:00:01 reuses the
-			// same folder and name.
+			// same folder, under the name that Configure gave this file.
 			if (string.IsNullOrWhiteSpace(this.Dialog.textBoxPath.Text) || string.IsNullOrWhiteSpace(this.Dialog.textBoxFile.Text) || this.TimeLastShowWindow.AddSeconds(2.0) < DateTime.Now)
 			{
 				this.Dialog.DialogResult = DialogResult.None;

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -88,19 +90,35 @@ namespace MagicFolders.Tests
 		{
 			MagicFolder folder = this.Folder(MagicFolder.Action.CopyToManualTarget, deleteSourceFile: true);
 			ManualFileCopyForm dialog = DialogOf(folder);
-			string target = TestFolders.New(), shown = null;
-			dialog.Shown += (sender, e) =>
+			string target = TestFolders.New();
+			var shown = new List<string>();
+			dialog.VisibleChanged += (sender, e) =>
 			{
-				shown = dialog.textBoxPath.Text + "|" + dialog.textBoxFile.Text + "|" + dialog.Controls.Find("buttonCopy", true)[0].Text;
-				dialog.textBoxPath.Text = target;
+				if (!dialog.Visible)
+				{
+					return;
+				}
+				shown.Add(dialog.textBoxPath.Text + "|" + dialog.textBoxFile.Text + "|" + dialog.Controls.Find("buttonCopy", true)[0].Text);
+				if (shown.Count == 1)
+				{
+					dialog.textBoxPath.Text = target;
+				}
 				PressKey(dialog, '\r');
 			};
 			QueueItem item = this.Drop(folder, "a.txt");
 			item.Execute();
-			Assert.Equal(this._output + "|a.txt|Move", shown);
 			Assert.Equal(QueueItem.State.Done, item.Status);
 			Assert.Equal("hello\n", File.ReadAllText(Path.Combine(target, "a.txt")));
 			Assert.False(File.Exists(Path.Combine(this._input, "a.txt")));
+
+			// The dialog shows again 2 seconds after it closed, for the next file.
+			Thread.Sleep(2100);
+			QueueItem second = this.Drop(folder, "b.txt", "second\n");
+			second.Execute();
+			Assert.Equal(new[] { this._output + "|a.txt|Move", target + "|b.txt|Move" }, shown);
+			Assert.Equal(QueueItem.State.Done, second.Status);
+			Assert.Equal("hello\n", File.ReadAllText(Path.Combine(target, "a.txt")));
+			Assert.Equal("second\n", File.ReadAllText(Path.Combine(target, "b.txt")));
 		}
 
 		[Fact]

@@ -97,6 +97,16 @@ namespace MagicFolders.Tests
 		/// </summary>
 		public sealed class Inside : MarshalByRefObject
 		{
+			/// <summary>
+			/// Set once the message loop runs, after OnLoad, which under Mono recreates the handle.
+			/// </summary>
+			private static volatile bool looping;
+
+			public Inside()
+			{
+				Application.Idle += (sender, e) => looping = true;
+			}
+
 			private static Form Find(string typeName)
 			{
 				try
@@ -114,7 +124,7 @@ namespace MagicFolders.Tests
 				return owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
 			}
 
-			private static Form Tray => TestFolders.WaitFor(() => Find("SysTrayApp"), form => form != null && form.IsHandleCreated);
+			private static Form Tray => TestFolders.WaitFor(() => looping ? Find("SysTrayApp") : null, form => form != null && form.IsHandleCreated);
 
 			private static ContextMenu Menu => (ContextMenu)Field(Tray, "_trayMenu");
 
