@@ -510,10 +510,11 @@ namespace IncludeDotNet
             else
             {
                 var objectToWrite = property.GetValue(configurationObject);
-                // Null properties are skipped, so they write no line at all.
+                // Null properties are skipped, so they write no line at all. The rest are written
+                // with the invariant culture, the form that reading expects.
                 if (objectToWrite != null)
                 {
-                    SetParameter(actualSectionName, actualKeyName, objectToWrite.ToString());
+                    SetParameter(actualSectionName, actualKeyName, TypeDescriptor.GetConverter(property.PropertyType).ConvertToInvariantString(objectToWrite));
                 }
             }
         }

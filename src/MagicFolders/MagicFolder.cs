@@ -29,7 +29,8 @@ namespace MagicFolders
             CopyToManualTarget  // show a form asking for a folder, to copy files to
         }
 
-        private object padlock = new object();
+        // One lock for every folder: all of them add to the same queue from their watchers' threads.
+        private static object padlock = new object();
 
         public MagicFolder(QueueHandler queueHandler)
         {
@@ -146,6 +147,10 @@ namespace MagicFolders
 
                 proc.WaitForExit();
 
+                // A nonzero exit code is a failure too, even when nothing was written to stderr.
+                if (proc.ExitCode != 0 && string.IsNullOrWhiteSpace(error))
+                    return "Command failed with exit code " + proc.ExitCode;
+
                 return error.Trim();
             }
         }
@@ -181,7 +186,7 @@ namespace MagicFolders
 
             try
             {
-                stream = fileInfo.Open(FileMode.Open, FileAccess.ReadWrite, FileShare.None);
+                stream = fileInfo.Open(FileMode.Open, FileAccess.Read, FileShare.None);
             }
             catch (IOException)
             {
@@ -242,7 +247,7 @@ namespace MagicFolders
         {
             input = System.Text.RegularExpressions.Regex.Replace(input, @"[^a-zA-Z0-9\.\,\-]", " ");
             input = System.Text.RegularExpressions.Regex.Replace(input, @" {2,}", " ").Trim();
-            if (input.Length > 1)
+            if (input.Length > 0)
                 input = input.Substring(0, 1).ToString().ToUpper() + input.Substring(1);
 
             return input.Trim();

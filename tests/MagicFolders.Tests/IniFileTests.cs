@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using IncludeDotNet;
 using Xunit;
@@ -104,6 +105,20 @@ namespace MagicFolders.Tests
 			Assert.True(read.Options.Flag);
 			Assert.Empty(ini.GetSections());
 			Assert.Throws<InvalidOperationException>(() => ini.Write(new Settings { Options = null }));
+
+			// A comma-decimal culture writes and reads the same invariant form.
+			CultureInfo culture = CultureInfo.CurrentCulture;
+			try
+			{
+				CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+				ini.Write(new Settings { Ratio = 2.5 });
+				ini.Read(read);
+				Assert.Equal(2.5, read.Ratio);
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
 		}
 
 		[Fact]

@@ -47,13 +47,19 @@ namespace MagicFolders.Tests
 		}
 
 		[Fact]
-		public void CommandLine_counts_output_on_stderr_as_a_failure_and_keeps_the_source()
+		public void CommandLine_counts_output_on_stderr_or_a_nonzero_exit_code_as_a_failure_and_keeps_the_source()
 		{
 			QueueItem item = this.Drop(this.Folder(MagicFolder.Action.CommandLine, "ls /nonexistent", true), "a.txt");
 			item.Execute();
 			Assert.Equal(QueueItem.State.FailedPermanently, item.Status);
 			Assert.Contains("/nonexistent", item.ErrorMessage);
 			Assert.True(File.Exists(Path.Combine(this._input, "a.txt")));
+
+			QueueItem silent = this.Drop(this.Folder(MagicFolder.Action.CommandLine, "false", true), "b.txt");
+			silent.Execute();
+			Assert.Equal(QueueItem.State.FailedPermanently, silent.Status);
+			Assert.Equal("Command failed with exit code 1", silent.ErrorMessage);
+			Assert.True(File.Exists(Path.Combine(this._input, "b.txt")));
 		}
 
 		[Fact]
