@@ -47,9 +47,8 @@ namespace MagicFolders
 			};
 			this._queue = new QueueHandler();
 			// The configuration is read only here, which is why editing it needs a restart.
-			this._config = new IniFile(null);
-			this._config.Read(null);
-			Rectangle workingArea = Screen.PrimaryScreen.WorkingArea;
+			this._config = new IniFile();
+			this._config.Read();
 			this._magicFolders = new List<MagicFolder>();
 			// The timer and the start/stop menu item must exist before IsRunning is set, because
 			// its setter touches both.
@@ -128,59 +127,59 @@ namespace MagicFolders
 			this._magicFolders.Clear();
 			if (this._isRunning)
 			{
-				foreach (string text in this._config.GetSections())
+				foreach (string sectionName in this._config.GetSections())
 				{
 					// InputPath falls back to the Path key.
-					string text2 = this._config.GetParameter<string>(text, "InputPath", string.Empty, false);
-					if (string.IsNullOrEmpty(text2))
+					string inputPath = this._config.GetParameter<string>(sectionName, "InputPath", string.Empty, false);
+					if (string.IsNullOrEmpty(inputPath))
 					{
-						text2 = this._config.GetParameter<string>(text, "Path", string.Empty, true);
+						inputPath = this._config.GetParameter<string>(sectionName, "Path", string.Empty, true);
 					}
 					// With AutoCreateFolder on (the default), a missing input folder and
 					// OutputPath are created. OutputPath defaults to the input folder. A section
 					// whose folder cannot be created or accessed is skipped after a message.
-					bool flag = this._config.GetParameter<bool>(text, "AutoCreateFolder", true, false);
-					if (!Directory.Exists(text2))
+					bool autoCreateFolder = this._config.GetParameter<bool>(sectionName, "AutoCreateFolder", true, false);
+					if (!Directory.Exists(inputPath))
 					{
-						if (flag)
+						if (autoCreateFolder)
 						{
 							try
 							{
-								Directory.CreateDirectory(text2);
-								string text3 = this._config.GetParameter<string>(text, "OutputPath", text2, false);
-								if (!string.IsNullOrEmpty(text3))
+								Directory.CreateDirectory(inputPath);
+								string outputPath = this._config.GetParameter<string>(sectionName, "OutputPath", inputPath, false);
+								if (!string.IsNullOrEmpty(outputPath))
 								{
-									Directory.CreateDirectory(text3);
+									Directory.CreateDirectory(outputPath);
 								}
 							}
 							catch (Exception)
 							{
-								MessageBox.Show("Cannot create folder \"" + text2 + "\"", "Magic Folder [" + text + "]", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+								MessageBox.Show("Cannot create folder \"" + inputPath + "\"", "Magic Folder [" + sectionName + "]", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 								continue;
 							}
 						}
 						else
 						{
-							MessageBox.Show("Cannot access folder \"" + text2 + "\"", "Magic Folder [" + text + "]", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+							MessageBox.Show("Cannot access folder \"" + inputPath + "\"", "Magic Folder [" + sectionName + "]", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 							continue;
 						}
 					}
-					if (Directory.Exists(text2))
+					if (Directory.Exists(inputPath))
 					{
-						MagicFolder item = new MagicFolder(this._queue);
-						item.SectionName = text;
+						MagicFolder magicFolder = new MagicFolder(this._queue);
+						magicFolder.SectionName = sectionName;
 						// Defaults: CommandLine action, empty filter, output to the input folder,
 						// no delete, a 5-second retry delay and subdirectories included.
-						item.FolderAction = this._config.GetParameter<MagicFolder.Action>(text, "Action", MagicFolder.Action.CommandLine, false);
-						item.Watcher.Path = text2;
-						item.Watcher.Filter = this._config.GetParameter<string>(text, "Filter", string.Empty, false);
-						item.OutputPath = this._config.GetParameter<string>(text, "OutputPath", text2, false);
-						item.Command = this._config.GetParameter<string>(text, "Command", string.Empty, false);
-						item.DeleteSourceFile = this._config.GetParameter<bool>(text, "DeleteSourceFile", false, false);
-						item.RetryDelaySeconds = this._config.GetParameter<int>(text, "RetryDelaySeconds", 5, false);
-						item.Watcher.IncludeSubdirectories = this._config.GetParameter<bool>(text, "IncludeSubdirectories", true, false);
-						item.Watcher.EnableRaisingEvents = this._isRunning;
-						this._magicFolders.Add(item);
+						magicFolder.FolderAction = this._config.GetParameter<MagicFolder.Action>(sectionName, "Action", MagicFolder.Action.CommandLine, false);
+						magicFolder.Watcher.Path = inputPath;
+						magicFolder.Watcher.Filter = this._config.GetParameter<string>(sectionName, "Filter", string.Empty, false);
+						magicFolder.OutputPath = this._config.GetParameter<string>(sectionName, "OutputPath", inputPath, false);
+						magicFolder.Command = this._config.GetParameter<string>(sectionName, "Command", string.Empty, false);
+						magicFolder.DeleteSourceFile = this._config.GetParameter<bool>(sectionName, "DeleteSourceFile", false, false);
+						magicFolder.RetryDelaySeconds = this._config.GetParameter<int>(sectionName, "RetryDelaySeconds", 5, false);
+						magicFolder.Watcher.IncludeSubdirectories = this._config.GetParameter<bool>(sectionName, "IncludeSubdirectories", true, false);
+						magicFolder.Watcher.EnableRaisingEvents = this._isRunning;
+						this._magicFolders.Add(magicFolder);
 					}
 				}
 			}
@@ -208,7 +207,7 @@ namespace MagicFolders
 					// queue and are counted.
 					foreach (string key in (from i in this._queue
 						where i.Value.Status == QueueItem.State.Done
-						select i.Key).ToArray<string>())
+						select i.Key).ToArray())
 					{
 						this._queue.Remove(key);
 					}
@@ -216,19 +215,17 @@ namespace MagicFolders
 				catch (InvalidOperationException)
 				{
 				}
-				bool flag = this._queue.Any((KeyValuePair<string, QueueItem> i) => i.Value.Status == QueueItem.State.Processing);
-				int num = this._queue.Count((KeyValuePair<string, QueueItem> i) => i.Value.Status == QueueItem.State.Processing || i.Value.Status == QueueItem.State.Pending);
-				int num2 = this._queue.Count((KeyValuePair<string, QueueItem> i) => i.Value.Status == QueueItem.State.FailedPermanently);
-				string text = (string.IsNullOrEmpty(this.lastErrorMessage) ? string.Empty : (this.lastErrorMessage.Trim() + "\n"));
-				this.statusText = string.Format("{0}{1} files pending, {2} failed in {3} magic folders", new object[]
-				{
-					text,
-					num,
-					num2,
-					this._magicFolders.Count
-				});
+				bool isProcessing = this._queue.Any(i => i.Value.Status == QueueItem.State.Processing);
+				int pendingCount = this._queue.Count(i => i.Value.Status == QueueItem.State.Processing || i.Value.Status == QueueItem.State.Pending);
+				int failedCount = this._queue.Count(i => i.Value.Status == QueueItem.State.FailedPermanently);
+				string errorLine = (string.IsNullOrEmpty(this.lastErrorMessage) ? string.Empty : (this.lastErrorMessage.Trim() + "\n"));
+				this.statusText = string.Format("{0}{1} files pending, {2} failed in {3} magic folders",
+					errorLine,
+					pendingCount,
+					failedCount,
+					this._magicFolders.Count);
 				// Icon priority is processing, then pending, then idle.
-				this._trayIcon.Icon = (flag ? this._iconProcessing : ((num > 0) ? this._iconPending : this._iconIdle));
+				this._trayIcon.Icon = (isProcessing ? this._iconProcessing : ((pendingCount > 0) ? this._iconPending : this._iconIdle));
 				// NotifyIcon.Text throws above 63 characters, so an 80-character status shows only
 				// its first 63.
 				this._trayIcon.Text = this.statusText.Substring(0, Math.Min(63, this.statusText.Length));
@@ -251,7 +248,7 @@ namespace MagicFolders
 		private void InitializeComponent()
 		{
 			this.SuspendLayout();
-			base.ClientSize = new System.Drawing.Size(284, 262);
+			this.ClientSize = new System.Drawing.Size(284, 262);
 			this.Name = Assembly.GetExecutingAssembly().GetName().Name;
 			this.ResumeLayout(false);
 		}
