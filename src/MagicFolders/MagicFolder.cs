@@ -248,7 +248,7 @@ namespace MagicFolders
             input = System.Text.RegularExpressions.Regex.Replace(input, @"[^a-zA-Z0-9\.\,\-]", " ");
             input = System.Text.RegularExpressions.Regex.Replace(input, @" {2,}", " ").Trim();
             if (input.Length > 0)
-                input = input.Substring(0, 1).ToString().ToUpper() + input.Substring(1);
+                input = input.Substring(0, 1).ToUpper() + input.Substring(1);
 
             return input.Trim();
         }

@@ -11,8 +11,7 @@ namespace MagicFolders
 		/// </summary>
 		public string CopyFile(string sourcePath)
 		{
-			string text = string.Empty;
-			DialogResult dialogResult = DialogResult.None;
+			string errorMessage = string.Empty;
 			// The dialog is skipped only when both boxes are filled and it closed less than 2
 			// seconds ago. For example, if it closed at 10:00:00, a call at 10:00:01 reuses the
 			// same folder, under the name that Configure gave this file.
@@ -24,7 +23,7 @@ namespace MagicFolders
 				this.TimeLastShowWindow = DateTime.Now.AddDays(1.0);
 				// ShowDialog throws if the form is already visible.
 				this.Dialog.Visible = false;
-				dialogResult = this.Dialog.ShowDialog();
+				DialogResult dialogResult = this.Dialog.ShowDialog();
 				this.TimeLastShowWindow = DateTime.Now;
 				if (dialogResult != DialogResult.OK)
 				{
@@ -33,22 +32,22 @@ namespace MagicFolders
 			}
 			if (!string.IsNullOrWhiteSpace(this.Dialog.textBoxPath.Text) && !string.IsNullOrWhiteSpace(this.Dialog.textBoxFile.Text))
 			{
-				string text2 = Path.Combine(this.Dialog.textBoxPath.Text, this.Dialog.textBoxFile.Text);
-				if (File.Exists(text2) && MessageBox.Show("Overwrite existing file?", "Magic Folder", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
+				string targetPath = Path.Combine(this.Dialog.textBoxPath.Text, this.Dialog.textBoxFile.Text);
+				if (File.Exists(targetPath) && MessageBox.Show("Overwrite existing file?", "Magic Folder", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
 				{
 					return "Copy/move canceled by user";
 				}
 				try
 				{
 					// Overwrite is allowed because an existing target was confirmed above.
-					File.Copy(sourcePath, text2, true);
+					File.Copy(sourcePath, targetPath, true);
 				}
 				catch (Exception ex)
 				{
-					text = ex.Message;
+					errorMessage = ex.Message;
 				}
 			}
-			return text;
+			return errorMessage;
 		}
 
 		public DateTime TimeLastShowWindow { get; private set; } = DateTime.MinValue;

@@ -13,7 +13,7 @@ namespace MagicFolders
 		/// </summary>
 		public void AddOrReplace(string key, QueueItem value)
 		{
-			if (base.ContainsKey(key))
+			if (this.ContainsKey(key))
 			{
 				this[key] = value;
 				return;
@@ -27,18 +27,18 @@ namespace MagicFolders
 		/// </summary>
 		public QueueItem[] GetNextPendingQueueItems()
 		{
-			if (this.Count((KeyValuePair<string, QueueItem> i) => i.Value.Status == QueueItem.State.Processing) >= this.MaxThreads)
+			if (this.Count(i => i.Value.Status == QueueItem.State.Processing) >= this.MaxThreads)
 			{
 				return new QueueItem[0];
 			}
-			IOrderedEnumerable<KeyValuePair<string, QueueItem>> orderedEnumerable = from i in this
+			var dueItems = from i in this
 				where i.Value.Status == QueueItem.State.Pending && i.Value.TimeDue <= DateTime.Now
 				orderby i.Value.TimeDue
 				select i;
-			if (orderedEnumerable != null && orderedEnumerable.Any<KeyValuePair<string, QueueItem>>())
+			if (dueItems != null && dueItems.Any())
 			{
-				return (from i in orderedEnumerable
-					select i.Value).ToArray<QueueItem>();
+				return (from i in dueItems
+					select i.Value).ToArray();
 			}
 			return new QueueItem[0];
 		}

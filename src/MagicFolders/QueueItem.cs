@@ -13,7 +13,7 @@ namespace MagicFolders
 
 		public DateTime TimeProcessingEnded { get; private set; }
 
-		public QueueItem.State Status { get; private set; }
+		public State Status { get; private set; }
 
 		public int Retries { get; private set; }
 
@@ -46,10 +46,9 @@ namespace MagicFolders
 			{
 				this.TimeProcessingStarted = DateTime.Now;
 			}
-			this.Status = QueueItem.State.Processing;
+			this.Status = State.Processing;
 			this.ErrorMessage = string.Empty;
-			int retries = this.Retries;
-			this.Retries = retries + 1;
+			this.Retries++;
 		}
 
 		/// <summary>
@@ -58,8 +57,8 @@ namespace MagicFolders
 		/// </summary>
 		public void PostponeProcessing(string errorMessage, int seconds)
 		{
-			this.Status = QueueItem.State.Pending;
-			this.TimeDue = DateTime.Now.AddSeconds((double)seconds);
+			this.Status = State.Pending;
+			this.TimeDue = DateTime.Now.AddSeconds(seconds);
 			this.ErrorMessage = errorMessage;
 		}
 
@@ -70,13 +69,13 @@ namespace MagicFolders
 		public void ProcessingEnded(string errorMessage)
 		{
 			this.TimeProcessingEnded = DateTime.Now;
-			this.Status = ((!string.IsNullOrEmpty(errorMessage)) ? QueueItem.State.FailedPermanently : QueueItem.State.Done);
+			this.Status = ((!string.IsNullOrEmpty(errorMessage)) ? State.FailedPermanently : State.Done);
 			this.ErrorMessage = errorMessage;
 		}
 
 		public void FailPermanently(string errorMessage)
 		{
-			this.Status = QueueItem.State.FailedPermanently;
+			this.Status = State.FailedPermanently;
 			this.ErrorMessage = errorMessage;
 		}
 
