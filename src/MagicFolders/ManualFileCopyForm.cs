@@ -152,31 +152,66 @@ namespace MagicFolders
             // textBoxPath
             // 
             this.textBoxPath.Anchor = System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right;
-            this.textBoxPath.Location = new System.Drawing.Point(87, 35);            this.textBoxPath.Name = "textBoxPath";            this.textBoxPath.Size = new System.Drawing.Size(294, 20);            this.textBoxPath.TabIndex = 3;            // 
+            this.textBoxPath.Location = new System.Drawing.Point(87, 35);
+            this.textBoxPath.Name = "textBoxPath";
+            this.textBoxPath.Size = new System.Drawing.Size(294, 20);
+            this.textBoxPath.TabIndex = 3;
+            // 
             // textBoxFile
             // 
             this.textBoxFile.Anchor = System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right;
-            this.textBoxFile.Location = new System.Drawing.Point(87, 61);            this.textBoxFile.Name = "textBoxFile";            this.textBoxFile.Size = new System.Drawing.Size(294, 20);            this.textBoxFile.TabIndex = 6;            // 
+            this.textBoxFile.Location = new System.Drawing.Point(87, 61);
+            this.textBoxFile.Name = "textBoxFile";
+            this.textBoxFile.Size = new System.Drawing.Size(294, 20);
+            this.textBoxFile.TabIndex = 6;
+            // 
             // buttonOpenFolder
             // 
-            this.buttonOpenFolder.Anchor = System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right;            this.buttonOpenFolder.Location = new System.Drawing.Point(387, 35);            this.buttonOpenFolder.Name = "buttonOpenFolder";            this.buttonOpenFolder.Size = new System.Drawing.Size(88, 20);            this.buttonOpenFolder.TabIndex = 4;            this.buttonOpenFolder.Text = "Select";            this.buttonOpenFolder.UseVisualStyleBackColor = true;            this.buttonOpenFolder.Click += new System.EventHandler(this.buttonOpenFolder_Click);            // 
+            this.buttonOpenFolder.Anchor = System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right;
+            this.buttonOpenFolder.Location = new System.Drawing.Point(387, 35);
+            this.buttonOpenFolder.Name = "buttonOpenFolder";
+            this.buttonOpenFolder.Size = new System.Drawing.Size(88, 20);
+            this.buttonOpenFolder.TabIndex = 4;
+            this.buttonOpenFolder.Text = "Select";
+            this.buttonOpenFolder.UseVisualStyleBackColor = true;
+            this.buttonOpenFolder.Click += new System.EventHandler(this.buttonOpenFolder_Click);
+            // 
             // labelSourceTitle
             // 
             this.labelSourceTitle.Anchor = System.Windows.Forms.AnchorStyles.Left;
             this.labelSourceTitle.AutoSize = true;
-            this.labelSourceTitle.Location = new System.Drawing.Point(9, 12);            this.labelSourceTitle.Name = "labelSourceTitle";            this.labelSourceTitle.Size = new System.Drawing.Size(64, 13);            this.labelSourceTitle.TabIndex = 0;            this.labelSourceTitle.Text = "File to copy:";            // 
+            this.labelSourceTitle.Location = new System.Drawing.Point(9, 12);
+            this.labelSourceTitle.Name = "labelSourceTitle";
+            this.labelSourceTitle.Size = new System.Drawing.Size(64, 13);
+            this.labelSourceTitle.TabIndex = 0;
+            this.labelSourceTitle.Text = "File to copy:";
+            // 
             // labelSourceFile
             // 
             this.labelSourceFile.Anchor = System.Windows.Forms.AnchorStyles.Left;
             this.labelSourceFile.AutoSize = true;
             this.tableLayoutPanel1.SetColumnSpan(this.labelSourceFile, 2);
-            this.labelSourceFile.Location = new System.Drawing.Point(87, 12);            this.labelSourceFile.Name = "labelSourceFile";            this.labelSourceFile.Size = new System.Drawing.Size(13, 13);            this.labelSourceFile.TabIndex = 1;            this.labelSourceFile.Text = "?";            // 
+            this.labelSourceFile.Location = new System.Drawing.Point(87, 12);
+            this.labelSourceFile.Name = "labelSourceFile";
+            this.labelSourceFile.Size = new System.Drawing.Size(13, 13);
+            this.labelSourceFile.TabIndex = 1;
+            this.labelSourceFile.Text = "?";
+            // 
             // buttonCopy
             // 
-            this.buttonCopy.Anchor = System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right;            this.buttonCopy.Location = new System.Drawing.Point(387, 61);            this.buttonCopy.Name = "buttonCopy";            this.buttonCopy.Size = new System.Drawing.Size(88, 21);            this.buttonCopy.TabIndex = 7;            this.buttonCopy.Text = "Copy";            this.buttonCopy.UseVisualStyleBackColor = true;            this.buttonCopy.Click += new System.EventHandler(this.buttonCopy_Click);            // 
+            this.buttonCopy.Anchor = System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right;
+            this.buttonCopy.Location = new System.Drawing.Point(387, 61);
+            this.buttonCopy.Name = "buttonCopy";
+            this.buttonCopy.Size = new System.Drawing.Size(88, 21);
+            this.buttonCopy.TabIndex = 7;
+            this.buttonCopy.Text = "Copy";
+            this.buttonCopy.UseVisualStyleBackColor = true;
+            this.buttonCopy.Click += new System.EventHandler(this.buttonCopy_Click);
+            // 
             // folderBrowserDialog
             // 
-            this.folderBrowserDialog.RootFolder = System.Environment.SpecialFolder.MyComputer;            // 
+            this.folderBrowserDialog.RootFolder = System.Environment.SpecialFolder.MyComputer;
+            // 
             // ManualFileCopyForm
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
@@ -188,7 +223,14 @@ namespace MagicFolders
             this.MinimizeBox = false;
             this.Name = "ManualFileCopyForm";
             this.ShowIcon = false;
-            this.ShowInTaskbar = false;            this.Text = "Magic Folder Manual Copy";            this.Load += new System.EventHandler(this.ManualFileCopyForm_Load);            this.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.ManualFileCopyForm_KeyPress);            this.tableLayoutPanel1.ResumeLayout(false);            this.tableLayoutPanel1.PerformLayout();            this.ResumeLayout(false);		}
+            this.ShowInTaskbar = false;
+            this.Text = "Magic Folder Manual Copy";
+            this.Load += new System.EventHandler(this.ManualFileCopyForm_Load);
+            this.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.ManualFileCopyForm_KeyPress);
+            this.tableLayoutPanel1.ResumeLayout(false);
+            this.tableLayoutPanel1.PerformLayout();
+            this.ResumeLayout(false);
+		}
 
 		private IContainer components;
 
