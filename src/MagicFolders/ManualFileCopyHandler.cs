@@ -7,7 +7,7 @@ namespace MagicFolders
 	internal class ManualFileCopyHandler
 	{
 		/// <summary>
-		/// Returns an empty string on success, otherwise the exception message or the cancel text.
+		/// Returns an empty string on success, otherwise the exception message, the cancel text or the missing path or file name text.
 		/// </summary>
 		public string CopyFile(string sourcePath)
 		{
@@ -46,6 +46,10 @@ namespace MagicFolders
 				{
 					errorMessage = ex.Message;
 				}
+			}
+			else
+			{
+				errorMessage = "No target path or file name given";
 			}
 			return errorMessage;
 		}

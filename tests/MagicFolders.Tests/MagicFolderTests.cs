@@ -142,6 +142,24 @@ namespace MagicFolders.Tests
 		}
 
 		[Fact]
+		public void CopyToManualTarget_confirmed_with_an_empty_File_box_keeps_the_source_and_counts_as_failed()
+		{
+			MagicFolder folder = this.Folder(MagicFolder.Action.CopyToManualTarget, deleteSourceFile: true);
+			ManualFileCopyForm dialog = DialogOf(folder);
+			dialog.Shown += (sender, e) =>
+			{
+				dialog.textBoxFile.Text = string.Empty;
+				PressKey(dialog, '\r');
+			};
+			QueueItem item = this.Drop(folder, "a.txt");
+			item.Execute();
+			Assert.Equal(QueueItem.State.FailedPermanently, item.Status);
+			Assert.Equal("No target path or file name given", item.ErrorMessage);
+			Assert.True(File.Exists(Path.Combine(this._input, "a.txt")));
+			Assert.Empty(Directory.GetFiles(this._output));
+		}
+
+		[Fact]
 		public void None_only_monitors_and_clears_the_file_as_done()
 		{
 			QueueItem kept = this.Drop(this.Folder(MagicFolder.Action.None), "kept.txt");
